@@ -140,8 +140,7 @@ namespace Extreme
                 get { return Data == null ? (byte)0 : Data[Offset]; }
                 set
                 {
-                    byte[] v = BitConverter.GetBytes((short)value);
-                    for (int i = 0; i < v.Length; i++) Data[Offset+ i] = v[i];
+                    Data[Offset] = value;
                 }
             }
         }
@@ -178,7 +177,7 @@ namespace Extreme
                         byte[] d = new byte[32];
                         for (int i = 0; i < 32; i++)
                             d[i] = Data[i + Offset];
-                        return e.GetString(d);
+                        return e.GetString(d).Trim('\0');
                     }
 
                     return String.Empty;
@@ -187,8 +186,8 @@ namespace Extreme
                 {
                     Encoding e = Encoding.GetEncoding("Latin1");
                     byte[] d = e.GetBytes(value);
-                    for (int i = 0; i < d.Length; i++)
-                            Data[Offset + i] = d[i];
+                    for (int i = 0; i < 32; i++)
+                            Data[Offset + i] = i < d.Length ? d[i] : (byte)0;
                 }
             }
         }
