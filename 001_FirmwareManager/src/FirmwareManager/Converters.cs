@@ -5,6 +5,22 @@ using Xamarin.Forms;
 namespace FirmwareManager
 {
     /// <summary>
+    /// Convert a bool into its inverse, and a list into whether it is null or empty
+    /// </summary>
+    public class BoolInverter : IValueConverter
+    {
+        public object Convert(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return value is System.Collections.ICollection list ? list.Count == 0 : !(value is bool b && b);
+        }
+
+        public object ConvertBack(object value, System.Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Convert a Busy progress double into a bool IsNaN
     /// </summary>
     public class IsNaN : IValueConverter

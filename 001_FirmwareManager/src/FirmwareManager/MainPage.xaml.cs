@@ -101,7 +101,7 @@ namespace FirmwareManager
             // catalogue is fetched only after the scan completes.
             Appearing += async (o, e) =>
             {
-                string toc = "https://firmware.example/firmware/toc.json";
+                string toc = Environment.GetEnvironmentVariable("FIRMWARE_TOC") ?? "https://firmware.example/firmware/toc.json";
 
                 logic = new Logic(this);
                 Devices = await logic.Scan();
