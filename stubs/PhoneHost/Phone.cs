@@ -68,10 +68,12 @@ namespace PhoneHost
                 lock (this)
                 {
                     changed = DateTime.Now;
-                    // Each new BusyText, and the busy overlay's text when it showed again unchanged
+                    // Each new BusyText, the busy overlay's text when it showed again unchanged, and its progress
                     bool text = e.PropertyName == nameof(Page.BusyText), hidden = e.PropertyName == nameof(Page.IsBusy) && !Page.IsBusy;
                     if (text || (hidden && !shown)) Console.WriteLine("... " + Page.BusyText);
                     if (text || hidden) shown = text;
+                    if (e.PropertyName == nameof(Page.BusyProgress) && Page.IsBusy && Page.BusyProgress >= 0)
+                        Console.WriteLine("... [" + Page.BusyProgress.ToString("P0") + "]");
                 }
             };
             Page.SendAppearing();

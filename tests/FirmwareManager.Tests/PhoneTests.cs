@@ -1,6 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Extreme;
 using InTheHand.Net.Bluetooth;
+using FirmwareServer;
 using PhoneHost;
 using Xamarin.Forms;
 using Xunit;
@@ -8,16 +13,34 @@ using Xunit;
 namespace FirmwareManager.Tests
 {
     /// <summary>
-    /// The phone app's MainPage, under PhoneHost's platform, with the devices in range.
+    /// The phone app's MainPage, under PhoneHost's platform, with the devices in range and the firmware
+    /// server on a free port.
     /// </summary>
-    public class PhoneTests
+    public class PhoneTests : IDisposable
     {
-        readonly Phone phone;
+        readonly Server server;
+        readonly string url;
+        Phone phone;
 
         public PhoneTests()
         {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            server = new Server(port);
+            url = "http://localhost:" + port + "/";
+            Environment.SetEnvironmentVariable("FIRMWARE_TOC", url + "toc.json");
             Radio.Reset();
             phone = new Phone();
+            phone.WaitIdle();
+        }
+
+        public void Dispose() => server.Dispose();
+
+        void Connect()
+        {
+            phone.Tap(1);
             phone.WaitIdle();
         }
 
@@ -32,8 +55,7 @@ namespace FirmwareManager.Tests
         [Fact]
         public void TappingTheDiveComputerConnects()
         {
-            phone.Tap(1);
-            phone.WaitIdle();
+            Connect();
             Assert.True(phone.Page.IsConnected);
             Assert.Equal("SN000123", phone.Page.ExtremeInfo.SerialNumber);
             Assert.Equal("1.0.0", phone.Page.ExtremeInfo.SoftwareVersion);
@@ -52,13 +74,58 @@ namespace FirmwareManager.Tests
         [Fact]
         public void RefreshingWhileConnectedDisconnectsAndScansAgain()
         {
-            phone.Tap(1);
-            phone.WaitIdle();
+            Connect();
             ListView devices = (ListView)((Grid)((Grid)phone.Page.Content).Children[0]).Children[0];
             ((IListViewController)devices).SendRefreshing();
             phone.WaitIdle();
             Assert.False(phone.Page.IsConnected);
             Assert.Contains("1. Simulated dive computer  |  Authenticated", phone.Screen());
+        }
+
+        [Fact]
+        public void TheCatalogueIsFetchedFromTheSetting()
+        {
+            Assert.Equal(new[] { "firmware-1.bin", "firmware-2.bin", "firmware-3.bin", "firmware-4.bin" }, phone.Page.Firmwares.Select(f => f.Url.Substring(url.Length)));
+            server.Dispose();
+            phone = new Phone();
+            phone.WaitIdle();
+            Assert.Null(phone.Page.Firmwares);
+        }
+
+        [Fact]
+        public void TappingAFirmwareInstallsIt()
+        {
+            Connect();
+            phone.Tap(1);
+            phone.WaitIdle();
+            Assert.Equal(server.Files["/firmware-1.bin"].Skip(512), Radio.DiveComputer.Installed);
+            Assert.True(Radio.DiveComputer.InstalledCrcMatched);
+            Assert.EndsWith(" Firmware installed", phone.Page.BusyText);
+            Assert.False(phone.Page.IsConnected);
+            Assert.False(phone.Page.IsBusy);
+        }
+
+        [Theory]
+        [InlineData(3)] // for another device
+        [InlineData(4)] // for another serial number
+        public void FirmwareForAnotherDeviceIsRefused(int row)
+        {
+            Connect();
+            phone.Tap(row);
+            phone.WaitIdle();
+            Assert.StartsWith("Installation failed", phone.Page.BusyText);
+            Assert.Equal(new byte[] { 0x91, 0x92, 0x93 }, Radio.DiveComputer.Commands);
+            Assert.Null(Radio.DiveComputer.Image);
+        }
+
+        [Fact]
+        public void AFailedDownloadIsReported()
+        {
+            Connect();
+            phone.Page.Firmwares = new List<FirmwareInfo> { new FirmwareInfo { Name = "Missing", Url = url + "missing.bin" } };
+            phone.Tap(1);
+            phone.WaitIdle();
+            Assert.StartsWith("Download failed", phone.Page.BusyText);
         }
 
         [Fact]
