@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Extreme;
@@ -80,6 +81,20 @@ namespace FirmwareManager.Tests
             Assert.Equal(1002, Get<PropertyUInt16>(config, "Psurf (mb)").Value);
             Assert.False(Get<PropertyBool>(config, "Metric").Value);
             Assert.Equal("Bob", Get<PropertyString32>(config, "Diver name").Value);
+
+            Get<PropertyString32>(config, "Diver name").Value = new string('x', 40);
+            logic.ExtremeConfig = config;
+            Assert.Equal(new string('x', 32), Get<PropertyString32>(logic.ExtremeConfig, "Diver name").Value);
+            Assert.Equal(0, Radio.DiveComputer.Config[151]);
+        }
+
+        [Fact]
+        public async Task ReadingFromASwitchedOffDeviceFailsInsteadOfHanging()
+        {
+            Radio.DiveComputer.SwitchedOff = true;
+            Task<bool> read = Task.Run(() => logic.IsWet);
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(10000)));
+            await Assert.ThrowsAsync<EndOfStreamException>(() => read);
         }
 
         [Fact]

@@ -319,6 +319,7 @@ namespace Extreme
             bluetoothClient.Connect(address, service);
             if (!bluetoothClient.Connected)
             {
+                bluetoothClient.Close();
                 bluetoothClient = null;
                 throw new Exception("Cannot open bluetooth connexion");
             }
@@ -329,7 +330,7 @@ namespace Extreme
 
         void Close()
         {
-            if (bluetoothClient != null && bluetoothClient.Connected)
+            if (bluetoothClient != null)
                 bluetoothClient.Close();
 
             bluetoothClient = null;
@@ -372,9 +373,9 @@ namespace Extreme
             {
                 // Get header until the magic
                 byte[] data = new byte[6];
-                do { stream.Read(data, 0, 1); } while (data[0] != CPX_HEADER_PATTERN);
+                do { ReadFully(data, 1); } while (data[0] != CPX_HEADER_PATTERN);
                 // Get rest of header
-                stream.Read(data, 0, 6);
+                ReadFully(data, 6);
 
                 type = data[0];
                 uint length = BitConverter.ToUInt32(data, 1);
@@ -382,19 +383,28 @@ namespace Extreme
 
                 // Read the payload
                 payload = new byte[length];
-                stream.Read(payload, 0, (int)length);
+                ReadFully(payload, (int)length);
 
                 // Read crc
                 byte[] crc_data = new byte[4];
-                stream.Read(crc_data, 0, 4);
+                ReadFully(crc_data, 4);
                 UInt16 crc_n = (ushort)((crc_data[0] << 8) + crc_data[1]);
                 UInt16 crc_o = BitConverter.ToUInt16(crc_data, 2);
 
                 // check CRC
                 bool check = crc_o == 0 && crc_n == CRC(payload, CRC(data));
+                if (!check) throw new Exception("Corrupted packet received");
             }
 
             return new Packet { type = type, command = cmd, payload = new List<byte>(payload) };
+        }
+
+        void ReadFully(byte[] buffer, int count)
+        {
+            // The stream may deliver fewer bytes than asked for, and none once the connexion is closed
+            for (int read = 0, n; read < count; read += n)
+                if ((n = stream.Read(buffer, read, count - read)) == 0)
+                    throw new EndOfStreamException("Bluetooth connexion closed");
         }
 
         static ushort CRC(IEnumerable<byte> data, ushort crc = 0)
