@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Extreme;
 using InTheHand.Net.Bluetooth;
 using FirmwareServer;
@@ -34,6 +35,8 @@ namespace FirmwareManager.Tests
             Radio.Reset();
             phone = new Phone();
             phone.WaitIdle();
+            // The catalogue is fetched after the scan, without a change on the page while it downloads.
+            SpinWait.SpinUntil(() => phone.Page.Firmwares != null, TimeSpan.FromSeconds(10));
         }
 
         public void Dispose() => server.Dispose();
