@@ -304,9 +304,9 @@ namespace Extreme
             mainWindow.IsConnected = false;
         }
 
-        void Open(BluetoothDeviceInfo BluetoothDeviceInfo)
+        void Open(BluetoothDeviceInfo bluetoothDeviceInfo)
         {
-            BluetoothAddress address = BluetoothDeviceInfo.DeviceAddress;
+            BluetoothAddress address = bluetoothDeviceInfo.DeviceAddress;
             Guid service = new Guid("00001101-0000-1000-8000-00805f9b34fb");
 
             // Ensure the BluetoothClient as been built
@@ -350,10 +350,10 @@ namespace Extreme
                 data.Add(packet.command);                           // command          (1)
                 if (length > 0) data.AddRange(packet.payload);      // [payload]        (length)
                                                                     // crc              (2)
-                ushort crc_o = CRC(data.GetRange(1, data.Count - 1));
-                ushort crc_n = 0;
-                data.AddRange(BitConverter.GetBytes(crc_o));
-                data.AddRange(BitConverter.GetBytes(crc_n));        // Ignored          (2)
+                ushort crc = CRC(data.GetRange(1, data.Count - 1));
+                ushort padding = 0;
+                data.AddRange(BitConverter.GetBytes(crc));
+                data.AddRange(BitConverter.GetBytes(padding));      // Ignored          (2)
 
                 // Send the packet
                 stream.Write(data.ToArray(), 0, data.Count);
@@ -388,11 +388,11 @@ namespace Extreme
                 // Read crc
                 byte[] crc_data = new byte[4];
                 ReadFully(crc_data, 4);
-                UInt16 crc_n = (ushort)((crc_data[0] << 8) + crc_data[1]);
-                UInt16 crc_o = BitConverter.ToUInt16(crc_data, 2);
+                UInt16 crc = (ushort)((crc_data[0] << 8) + crc_data[1]);
+                UInt16 padding = BitConverter.ToUInt16(crc_data, 2);
 
                 // check CRC
-                bool check = crc_o == 0 && crc_n == CRC(payload, CRC(data));
+                bool check = padding == 0 && crc == CRC(payload, CRC(data));
                 if (!check) throw new Exception("Corrupted packet received");
             }
 
