@@ -1,5 +1,3 @@
-using Extreme;
-
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
@@ -344,7 +342,7 @@ namespace Extreme
                 // Build the packet
                 List<byte> data = new List<byte>();
                 uint length = (uint)(packet.payload != null ? packet.payload.Count : 0);
-                data.Add((byte)CPX_HEADER_PATTERN);                  // Header-pattern  (1) 
+                data.Add(CPX_HEADER_PATTERN);                        // Header-pattern  (1) 
                 data.Add(packet.type);                              // type = COMPUTER  (1)
                 data.AddRange(BitConverter.GetBytes(length));       // length           (4)
                 data.Add(packet.command);                           // command          (1)
@@ -416,7 +414,7 @@ namespace Extreme
                 if ((crc & 0x8000) != 0)
                 {
                     crc <<= 1;
-                    crc ^= (ushort)crc_poly;
+                    crc ^= crc_poly;
                 }
                 else
                 {
@@ -433,7 +431,7 @@ namespace Extreme
 
             try
             {
-                using (WebClient webClient = new System.Net.WebClient())
+                using (WebClient webClient = new WebClient())
                 {
                     String json = await webClient.DownloadStringTaskAsync(url);
                     toc = JsonConvert.DeserializeObject<List<FirmwareInfo>>(json);
@@ -465,12 +463,10 @@ namespace Extreme
             {
                 mainWindow.BusyText = "Downloading " + firmwareInfo.Name;
                 mainWindow.BusyProgress = 0;
-                byte[] buffer;
-                using (WebClient webClient = new System.Net.WebClient())
+                using (WebClient webClient = new WebClient())
                 {
                     webClient.DownloadProgressChanged += (o, e) => mainWindow.BusyProgress = e.ProgressPercentage / 100.0;
-                    buffer = await webClient.DownloadDataTaskAsync(firmwareInfo.Url);
-                    firmware = new List<byte>(buffer);
+                    firmware = new List<byte>(await webClient.DownloadDataTaskAsync(firmwareInfo.Url));
                 }
                 const int offset = 512;
                 byte[] header = firmware.GetRange(0, offset).ToArray();
@@ -478,9 +474,7 @@ namespace Extreme
                 firmware_crc = BitConverter.ToUInt16(header, 16);
                 firmware_forall = firmware[32] != 0;
                 firmware_serialnumber = Encoding.ASCII.GetString(header, 48, 32).Trim('\0');
-                string version = Encoding.ASCII.GetString(header, 80, 32).Trim('\0');
                 firmware_device = Encoding.ASCII.GetString(header, 112, 32).Trim('\0');
-                string date = Encoding.ASCII.GetString(header, 144, 16).Trim('\0');
                 firmware = firmware.GetRange(offset, (int)firmware_length);
             }
             catch(Exception ex)
@@ -560,7 +554,7 @@ namespace Extreme
                         buffer.AddRange(firmware.GetRange(offset, length));
                         Write(new Packet
                         {
-                            type = (byte)0,
+                            type = 0,
                             command = (byte)CPX_CMD.CPX_CMDMCU_BLOCK,
                             payload = buffer
                         });
@@ -595,8 +589,7 @@ namespace Extreme
             get
             {
                 Packet response = Write(new Packet { command = Packet.CMD_WET });
-                bool wet = BitConverter.ToBoolean(response.payload.ToArray(), 0);
-                return wet;
+                return BitConverter.ToBoolean(response.payload.ToArray(), 0);
             }
             set
             {
@@ -609,8 +602,7 @@ namespace Extreme
             get
             {
                 Packet response = Write(new Packet { command = Packet.CMD_PAMB });
-                UInt16 pamb = BitConverter.ToUInt16(response.payload.ToArray(), 0);
-                return pamb;
+                return BitConverter.ToUInt16(response.payload.ToArray(), 0);
             }
             set
             {

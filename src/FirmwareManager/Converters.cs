@@ -1,5 +1,3 @@
-using InTheHand.Net;
-
 using Xamarin.Forms;
 
 namespace FirmwareManager

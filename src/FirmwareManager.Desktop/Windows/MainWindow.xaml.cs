@@ -114,8 +114,8 @@ namespace FirmwareManager.Windows {
         public async void Firmwares_MouseDoubleClick(object sender, MouseButtonEventArgs e) {
             var item = ListBoxItem(e.OriginalSource as DependencyObject);
             if (!IsBusy && item != null) {
-                if (item.DataContext is FirmwareInfo fw) {
-                    await logic.Program(fw);
+                if (item.DataContext is FirmwareInfo firmware) {
+                    await logic.Program(firmware);
                 }
             }
         }
@@ -128,8 +128,8 @@ namespace FirmwareManager.Windows {
             while (obj != null && !(obj is System.Windows.Controls.ListBoxItem)) {
                 // Run is a content element, not a visual, so its Parent is followed instead of
                 // VisualTreeHelper.
-                if (obj is Run) {
-                    obj = (obj as Run).Parent;
+                if (obj is Run run) {
+                    obj = run.Parent;
                 } else {
                     obj = VisualTreeHelper.GetParent(obj);
                 }
